@@ -1,0 +1,53 @@
+using System;
+using System.IO;
+using System.IO.Pipes;
+using System.Threading.Tasks;
+
+namespace SolreTor
+{
+    class Program
+    {
+        public static string WorkPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"Signer.Digital\");
+        static async Task Main(string[] args)
+        {
+            NamedPipeClientStream apClientStream = new NamedPipeClientStream("Signer.Digital.Ext.Win.NET.Update");
+            try
+            {
+                Console.WriteLine(args[0]);
+                Console.WriteLine("-----------------------------------");
+                apClientStream.Connect();
+                await Updater.Update(WorkPath, args[0]);
+                using (StreamWriter sw = new StreamWriter(apClientStream))
+                {
+                    Console.WriteLine("Before Success Write");
+                    sw.WriteLine("Success");
+                    Console.WriteLine("After Success Write");
+                    sw.Flush();
+                    Console.WriteLine("After Success Flush");
+                }
+                Console.WriteLine("Exiting after 10 seconds...");
+                await Task.Delay(10000);
+
+            }
+            catch (Exception exMessage)
+            {
+                Console.WriteLine(exMessage.Message);
+                Console.WriteLine(Updater.LogFileFullPath);
+                if (apClientStream.IsConnected)
+                {
+                    Console.WriteLine("Pipe Connected");
+                }
+
+                using (StreamWriter sw = new StreamWriter(apClientStream))
+                {
+                    Console.WriteLine("Before Error Write");
+                    sw.WriteLine(exMessage.Message);
+                    Console.WriteLine("After Error Write");
+                    sw.Flush();
+                }
+            }
+            apClientStream.Close();
+            apClientStream.Dispose();
+        }
+    }
+}
