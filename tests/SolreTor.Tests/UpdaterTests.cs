@@ -1,0 +1,74 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace SolreTor.Tests
+{
+    // Updater's settings are static and the host's pipe name is fixed: every test that touches either stays in this class.
+    public class UpdaterTests : IDisposable
+    {
+        readonly string temp = Directory.CreateTempSubdirectory("SolreTor.Tests.").FullName;
+        readonly HttpListener listener = new HttpListener();
+        readonly byte retries = Updater.Retries;
+        readonly int retrySleep = Updater.RetrySleep;
+        int requests;
+
+        public void Dispose()
+        {
+            Updater.Retries = retries;
+            Updater.RetrySleep = retrySleep;
+            Updater.LogFileFullPath = null;
+            listener.Close();
+            Directory.Delete(temp, true);
+        }
+
+        // Answers every request with the given status and body; returns the server's base URL.
+        string Serve(int status, byte[] body)
+        {
+            var socket = new TcpListener(IPAddress.Loopback, 0);
+            socket.Start();
+            string url = $"http://127.0.0.1:{((IPEndPoint)socket.LocalEndpoint).Port}/";
+            socket.Stop();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            Task.Run(async () =>
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext context = await listener.GetContextAsync();
+                    requests++;
+                    context.Response.StatusCode = status;
+                    context.Response.OutputStream.Write(body);
+                    context.Response.Close();
+                }
+            });
+            return url;
+        }
+
+        [Fact]
+        public async Task GatewayTimeoutIsRetriedThenGivesNull()
+        {
+            Updater.Retries = 3;
+            Updater.RetrySleep = 5;
+            Updater.LogFileFullPath = Path.Combine(temp, "log.txt");
+
+            Assert.Null(await Updater.DownloadFileWithRetries(Serve(504, new byte[0]) + "update.zip"));
+
+            Assert.Equal(3, requests);
+            Assert.Equal(3, Regex.Matches(File.ReadAllText(Updater.LogFileFullPath), @"Retrying\.\.\.").Count);
+        }
+
+        [Fact]
+        public async Task OtherErrorStatusIsThrownAtOnce()
+        {
+            await Assert.ThrowsAsync<HttpRequestException>(() => Updater.DownloadFileWithRetries(Serve(404, new byte[0]) + "update.zip"));
+
+            Assert.Equal(1, requests);
+        }
+    }
+}
