@@ -1,9 +1,12 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.IO.Pipes;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -50,6 +53,35 @@ namespace SolreTor.Tests
             return url;
         }
 
+        // Starts a copy of SolreTor from another folder, as the host does, and owns the host's pipe; returns the line SolreTor writes on it.
+        async Task<string> RunProgram(string url)
+        {
+            string app = Directory.CreateDirectory(Path.Combine(temp, "app")).FullName;
+            foreach (string file in new[] { "SolreTor.dll", "SolreTor.runtimeconfig.json", "SolreTor.deps.json" })
+            {
+                File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(app, file));
+            }
+
+            ProcessStartInfo start = new ProcessStartInfo("dotnet") { WorkingDirectory = Directory.CreateDirectory(Path.Combine(temp, "config")).FullName };
+            start.ArgumentList.Add(Path.Combine(app, "SolreTor.dll"));
+            start.ArgumentList.Add(url);
+            start.Environment["XDG_CONFIG_HOME"] = start.WorkingDirectory;
+            using NamedPipeServerStream pipe = new NamedPipeServerStream("Signer.Digital.Ext.Win.NET.Update");
+            using Process process = Process.Start(start);
+            try
+            {
+                using CancellationTokenSource timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+                await pipe.WaitForConnectionAsync(timeout.Token);
+                string line = await new StreamReader(pipe).ReadLineAsync(timeout.Token);
+                Assert.True(process.WaitForExit(30000));
+                return line;
+            }
+            finally
+            {
+                process.Kill();
+            }
+        }
+
         [Fact]
         public async Task GatewayTimeoutIsRetriedThenGivesNull()
         {
@@ -69,6 +101,12 @@ namespace SolreTor.Tests
             await Assert.ThrowsAsync<HttpRequestException>(() => Updater.DownloadFileWithRetries(Serve(404, new byte[0]) + "update.zip"));
 
             Assert.Equal(1, requests);
+        }
+
+        [Fact]
+        public async Task FailedUpdateIsReportedOnThePipe()
+        {
+            Assert.Equal("Updater: Update Download failed.", await RunProgram(Serve(200, new byte[99]) + "update.zip"));
         }
     }
 }
