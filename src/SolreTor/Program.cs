@@ -7,7 +7,7 @@ namespace SolreTor
 {
     class Program
     {
-        public static string WorkPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"Signer.Digital\");
+        public static string WorkPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Signer.Digital" + Path.DirectorySeparatorChar);
         static async Task Main(string[] args)
         {
             NamedPipeClientStream apClientStream = new NamedPipeClientStream("Signer.Digital.Ext.Win.NET.Update");

@@ -64,13 +64,13 @@ namespace SolreTor
             dirInfo = new DirectoryInfo(WorkPath);
             foreach (FileInfo fi in dirInfo.GetFiles("*.*", SearchOption.AllDirectories))
             {
-                string relativeFileName = fi.FullName.Replace(dirInfo.FullName + "\\", "");
+                string relativeFileName = fi.FullName.Replace(dirInfo.FullName + Path.DirectorySeparatorChar, "");
                 string localFileName = AppDomain.CurrentDomain.BaseDirectory + relativeFileName;
                 WriteLog("Updater: Installing file '" + localFileName + "'.");
                 Directory.CreateDirectory(new FileInfo(localFileName).DirectoryName);
                 if ((fi.Extension == ".exe") || (fi.Extension == ".dll"))
                 {
-                    string bakFileName = fi.Name + ".bak";
+                    string bakFileName = localFileName + ".bak";
                     WriteLog($"Updater: Renaming '{fi.Name}' to '{bakFileName}'.");
                     if (File.Exists(bakFileName))
                     {
@@ -78,9 +78,9 @@ namespace SolreTor
 
                     }
 
-                    if (File.Exists(fi.Name))
+                    if (File.Exists(localFileName))
                     {
-                        File.Move(fi.Name, bakFileName);
+                        File.Move(localFileName, bakFileName);
                     }
                 }
 
@@ -139,7 +139,7 @@ namespace SolreTor
             {
                 if (string.IsNullOrEmpty(LogFileFullPath))
                 {
-                    LogFileFullPath = Directory.GetCurrentDirectory() + "\\UpdateLog.txt";
+                    LogFileFullPath = Path.Combine(Directory.GetCurrentDirectory(), "UpdateLog.txt");
                 }
 
                 File.AppendAllText(LogFileFullPath,

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.IO.Pipes;
 using System.Net;
 using System.Net.Http;
@@ -19,7 +20,14 @@ namespace SolreTor.Tests
         readonly HttpListener listener = new HttpListener();
         readonly byte retries = Updater.Retries;
         readonly int retrySleep = Updater.RetrySleep;
+        readonly string app, config;
         int requests;
+
+        public UpdaterTests()
+        {
+            Directory.CreateDirectory(app = Path.Combine(temp, "app"));
+            Directory.CreateDirectory(config = Path.Combine(temp, "config"));
+        }
 
         public void Dispose()
         {
@@ -56,16 +64,15 @@ namespace SolreTor.Tests
         // Starts a copy of SolreTor from another folder, as the host does, and owns the host's pipe; returns the line SolreTor writes on it.
         async Task<string> RunProgram(string url)
         {
-            string app = Directory.CreateDirectory(Path.Combine(temp, "app")).FullName;
             foreach (string file in new[] { "SolreTor.dll", "SolreTor.runtimeconfig.json", "SolreTor.deps.json" })
             {
                 File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(app, file));
             }
 
-            ProcessStartInfo start = new ProcessStartInfo("dotnet") { WorkingDirectory = Directory.CreateDirectory(Path.Combine(temp, "config")).FullName };
+            ProcessStartInfo start = new ProcessStartInfo("dotnet") { WorkingDirectory = config };
             start.ArgumentList.Add(Path.Combine(app, "SolreTor.dll"));
             start.ArgumentList.Add(url);
-            start.Environment["XDG_CONFIG_HOME"] = start.WorkingDirectory;
+            start.Environment["XDG_CONFIG_HOME"] = config;
             using NamedPipeServerStream pipe = new NamedPipeServerStream("Signer.Digital.Ext.Win.NET.Update");
             using Process process = Process.Start(start);
             try
@@ -107,6 +114,49 @@ namespace SolreTor.Tests
         public async Task FailedUpdateIsReportedOnThePipe()
         {
             Assert.Equal("Updater: Update Download failed.", await RunProgram(Serve(200, new byte[99]) + "update.zip"));
+        }
+
+        [Fact]
+        public async Task UpdateIsInstalledBesideSolreTor()
+        {
+            string source = Directory.CreateDirectory(Path.Combine(temp, "source", "sub")).Parent.FullName;
+            File.WriteAllText(Path.Combine(source, "Plugin.dll"), new string('n', 100));
+            File.WriteAllText(Path.Combine(source, "sub", "config.txt"), "config");
+            ZipFile.CreateFromDirectory(source, Path.Combine(temp, "update.zip"));
+            File.WriteAllText(Path.Combine(app, "Plugin.dll"), "old");
+
+            Assert.Equal("Success", await RunProgram(Serve(200, File.ReadAllBytes(Path.Combine(temp, "update.zip"))) + "update.zip"));
+
+            Assert.Equal(new string('n', 100), File.ReadAllText(Path.Combine(app, "Plugin.dll")));
+            Assert.Equal("config", File.ReadAllText(Path.Combine(app, "sub", "config.txt")));
+            Assert.Equal("old", File.ReadAllText(Path.Combine(app, "Plugin.dll.bak")));
+            Assert.False(Directory.Exists(Path.Combine(config, "Signer.Digital", "Updates")));
+            string log = File.ReadAllText(Path.Combine(config, "Signer.Digital", "SolreTor.Log.txt"));
+            Assert.Contains(Path.Combine(app, "Plugin.dll"), log);
+            Assert.Contains(Path.Combine(app, "sub", "config.txt"), log);
+        }
+
+        [Fact]
+        public async Task LeftoverUpdatesAreDeletedAndAPlainFileIsInstalledAsItIs()
+        {
+            string name = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Guid.NewGuid().ToString());
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(temp, "Updates")).FullName, Path.GetFileName(name) + ".stale"), "stale");
+            string url = Serve(200, new byte[100]);
+            try
+            {
+                await Updater.Update(temp + Path.DirectorySeparatorChar, url + Path.GetFileName(name) + ".txt");
+
+                Assert.Equal(new byte[100], File.ReadAllBytes(name + ".txt"));
+                Assert.False(File.Exists(name + ".stale"));
+            }
+            finally
+            {
+                File.Delete(name + ".txt");
+                File.Delete(name + ".stale");
+            }
+
+            Exception unpack = await Assert.ThrowsAsync<Exception>(() => Updater.Update(temp + Path.DirectorySeparatorChar, url + "update.zip"));
+            Assert.StartsWith("Updater: Unpack failed: ", unpack.Message);
         }
     }
 }
