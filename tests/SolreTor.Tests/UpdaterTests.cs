@@ -139,12 +139,14 @@ namespace SolreTor.Tests
         [Fact]
         public async Task LeftoverUpdatesAreDeletedAndAPlainFileIsInstalledAsItIs()
         {
-            string name = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Guid.NewGuid().ToString());
-            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(temp, "Updates")).FullName, Path.GetFileName(name) + ".stale"), "stale");
+            string id = Guid.NewGuid().ToString();
+            string name = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, id);
+            Directory.CreateDirectory(Path.Combine(temp, "Updates"));
+            File.WriteAllText(Path.Combine(temp, "Updates", id + ".stale"), "stale");
             string url = Serve(200, new byte[100]);
             try
             {
-                await Updater.Update(temp + Path.DirectorySeparatorChar, url + Path.GetFileName(name) + ".txt");
+                await Updater.Update(temp + Path.DirectorySeparatorChar, url + id + ".txt");
 
                 Assert.Equal(new byte[100], File.ReadAllBytes(name + ".txt"));
                 Assert.False(File.Exists(name + ".stale"));
