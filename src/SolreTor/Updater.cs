@@ -120,6 +120,12 @@ namespace SolreTor
                         throw;
                     }
                 }
+                catch (TaskCanceledException tex) when (tex.InnerException is TimeoutException)
+                {
+                    WriteLog("Updater: DownloadFile: " + tex.Message + "  Retrying...");
+                    await Task.Delay(RetrySleep);
+                    retry++;
+                }
             }
 
             return null;

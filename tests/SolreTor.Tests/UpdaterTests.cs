@@ -20,6 +20,7 @@ namespace SolreTor.Tests
         readonly HttpListener listener = new HttpListener();
         readonly byte retries = Updater.Retries;
         readonly int retrySleep = Updater.RetrySleep;
+        readonly double timeoutSeconds = Updater.TimeoutSeconds;
         readonly string app, config;
         int requests;
 
@@ -33,13 +34,14 @@ namespace SolreTor.Tests
         {
             Updater.Retries = retries;
             Updater.RetrySleep = retrySleep;
+            Updater.TimeoutSeconds = timeoutSeconds;
             Updater.LogFileFullPath = null;
             listener.Close();
             Directory.Delete(temp, true);
         }
 
-        // Answers every request with the given status and body; returns the server's base URL.
-        string Serve(int status, byte[] body)
+        // Answers every request with the given status and body, after the given delay in ms; returns the server's base URL.
+        string Serve(int status, byte[] body, int delay = 0)
         {
             var socket = new TcpListener(IPAddress.Loopback, 0);
             socket.Start();
@@ -53,9 +55,12 @@ namespace SolreTor.Tests
                 {
                     HttpListenerContext context = await listener.GetContextAsync();
                     requests++;
-                    context.Response.StatusCode = status;
-                    context.Response.OutputStream.Write(body);
-                    context.Response.Close();
+                    _ = Task.Delay(delay).ContinueWith(_ =>
+                    {
+                        context.Response.StatusCode = status;
+                        context.Response.OutputStream.Write(body);
+                        context.Response.Close();
+                    });
                 }
             });
             return url;
@@ -100,6 +105,19 @@ namespace SolreTor.Tests
 
             Assert.Equal(3, requests);
             Assert.Equal(3, Regex.Matches(File.ReadAllText(Updater.LogFileFullPath), @"Retrying\.\.\.").Count);
+        }
+
+        [Fact]
+        public async Task ClientTimeoutIsRetriedThenGivesNull()
+        {
+            Updater.Retries = 2;
+            Updater.RetrySleep = 5;
+            Updater.TimeoutSeconds = 0.5;
+            Updater.LogFileFullPath = Path.Combine(temp, "log.txt");
+
+            Assert.Null(await Updater.DownloadFileWithRetries(Serve(200, new byte[100], 5000) + "update.zip"));
+
+            Assert.Equal(2, requests);
         }
 
         [Fact]
