@@ -29,9 +29,9 @@ namespace SolreTor
                 await Task.Delay(10000);
 
             }
-            catch (Exception exMessage)
+            catch (Exception ex)
             {
-                Console.WriteLine(exMessage.Message);
+                Console.WriteLine(ex.Message);
                 Console.WriteLine(Updater.LogFileFullPath);
                 if (apClientStream.IsConnected)
                 {
@@ -41,7 +41,7 @@ namespace SolreTor
                 using (StreamWriter sw = new StreamWriter(apClientStream))
                 {
                     Console.WriteLine("Before Error Write");
-                    sw.WriteLine(exMessage.Message);
+                    sw.WriteLine(ex.Message);
                     Console.WriteLine("After Error Write");
                     sw.Flush();
                 }
