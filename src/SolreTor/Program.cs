@@ -10,14 +10,14 @@ namespace SolreTor
         public static string WorkPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Signer.Digital" + Path.DirectorySeparatorChar);
         static async Task Main(string[] args)
         {
-            NamedPipeClientStream apClientStream = new NamedPipeClientStream("Signer.Digital.Ext.Win.NET.Update");
+            NamedPipeClientStream pipeClientStream = new NamedPipeClientStream("Signer.Digital.Ext.Win.NET.Update");
             try
             {
                 Console.WriteLine(args[0]);
                 Console.WriteLine("-----------------------------------");
-                apClientStream.Connect();
+                pipeClientStream.Connect();
                 await Updater.Update(WorkPath, args[0]);
-                using (StreamWriter sw = new StreamWriter(apClientStream))
+                using (StreamWriter sw = new StreamWriter(pipeClientStream))
                 {
                     Console.WriteLine("Before Success Write");
                     sw.WriteLine("Success");
@@ -33,12 +33,12 @@ namespace SolreTor
             {
                 Console.WriteLine(ex.Message);
                 Console.WriteLine(Updater.LogFileFullPath);
-                if (apClientStream.IsConnected)
+                if (pipeClientStream.IsConnected)
                 {
                     Console.WriteLine("Pipe Connected");
                 }
 
-                using (StreamWriter sw = new StreamWriter(apClientStream))
+                using (StreamWriter sw = new StreamWriter(pipeClientStream))
                 {
                     Console.WriteLine("Before Error Write");
                     sw.WriteLine(ex.Message);
@@ -46,8 +46,8 @@ namespace SolreTor
                     sw.Flush();
                 }
             }
-            apClientStream.Close();
-            apClientStream.Dispose();
+            pipeClientStream.Close();
+            pipeClientStream.Dispose();
         }
     }
 }
