@@ -39,8 +39,7 @@ namespace SolreTor
 
             }
 
-            FileInfo fi2 = new FileInfo(Path.Combine(WorkPath, updateFile));
-            Directory.CreateDirectory(fi2.DirectoryName);
+            Directory.CreateDirectory(new FileInfo(Path.Combine(WorkPath, updateFile)).DirectoryName);
             File.WriteAllBytes(Path.Combine(WorkPath, updateFile), data);
 
             DirectoryInfo dirInfo;
