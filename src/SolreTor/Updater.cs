@@ -42,7 +42,6 @@ namespace SolreTor
             Directory.CreateDirectory(new FileInfo(Path.Combine(WorkPath, updateFile)).DirectoryName);
             File.WriteAllBytes(Path.Combine(WorkPath, updateFile), data);
 
-            DirectoryInfo dirInfo;
             if (Regex.IsMatch(updateFile, @"\.zip", RegexOptions.IgnoreCase))
             {
                 try
@@ -60,7 +59,7 @@ namespace SolreTor
             string updaterModule = Process.GetCurrentProcess().MainModule.FileName;
             string updaterExe = updaterModule.Substring(updaterModule.LastIndexOf("\\") + 1);
             DirectoryInfo baseDirInfo = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            dirInfo = new DirectoryInfo(WorkPath);
+            DirectoryInfo dirInfo = new DirectoryInfo(WorkPath);
             foreach (FileInfo fi in dirInfo.GetFiles("*.*", SearchOption.AllDirectories))
             {
                 string relativeFileName = fi.FullName.Replace(dirInfo.FullName + Path.DirectorySeparatorChar, "");
